@@ -105,10 +105,17 @@ int GetMonitorInfo(void *monitor, MONITORINFOEX *info)
     return 1;
 }
 
+/* The window's place, or -1 where it is unknown or closed; the caller holds the lock. */
+static int LiveWindow(void *window)
+{
+    int i = FindWindow((intptr_t)window);
+    return i >= 0 && windows[i].alive ? i : -1;
+}
+
 int IsWindow(void *window)
 {
     pthread_mutex_lock(&lock);
-    int i = FindWindow((intptr_t)window), alive = i >= 0 && windows[i].alive;
+    int alive = LiveWindow(window) >= 0;
     pthread_mutex_unlock(&lock);
     return alive;
 }
@@ -117,10 +124,10 @@ int32_t DwmGetWindowAttribute(void *window, int attribute, RECT *value, int size
 {
     if (attribute != 9 || size < (int)sizeof(RECT)) return E_INVALIDARG;
     pthread_mutex_lock(&lock);
-    int i = FindWindow((intptr_t)window), alive = i >= 0 && windows[i].alive;
-    if (alive) *value = windows[i].rect;
+    int i = LiveWindow(window);
+    if (i >= 0) *value = windows[i].rect;
     pthread_mutex_unlock(&lock);
-    return alive ? 0 : E_HANDLE;
+    return i >= 0 ? 0 : E_HANDLE;
 }
 
 /* The WinRT device is the DXGI device itself, so the pointer gains a reference and comes back. */

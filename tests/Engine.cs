@@ -54,9 +54,9 @@ sealed class Engine : IDisposable
     /// <summary>
     /// The first event of that name that no call has returned yet, in the order the program sent them.
     /// </summary>
-    public JsonElement Next(string name, int seconds = 15)
+    public JsonElement Next(string name)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        var deadline = DateTime.UtcNow.AddSeconds(15);
         for (int at = 0; ; at++)
         {
             while (at == Seen.Count)
@@ -74,7 +74,6 @@ sealed class Engine : IDisposable
     {
         if (closeInput) process.StandardInput.Close();
         Assert.True(process.WaitForExit(30000), "the program did not exit");
-        process.WaitForExit();
         return process.ExitCode;
     }
 

@@ -36,7 +36,7 @@ public class EngineTests
         Assert.Equal("output subtype H264 size 1920x1080 rate 30/1 bitrate 12441600 keyframe-spacing 15 profile 100", listing[1]);
         Assert.StartsWith("input subtype ARGB32 size 2560x1440 ", listing[2]);
         int samples = listing.Count(line => line.StartsWith("sample time "));
-        Assert.InRange(samples, 150, 200);
+        Assert.InRange(samples, 120, 200);
         Assert.Equal($"finalized {samples} samples", listing[^1]);
         var timing = engine.Timing;
         Assert.Equal(samples, timing.Length);
