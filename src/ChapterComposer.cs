@@ -501,10 +501,9 @@ sealed class Recorder
 
     public void Stop()
     {
-        // Stop can come from stdin, the stdin thread ending, or the item closing; only the first
-        // call proceeds.
-        if (stopping) return;
-        stopping = true;
+        // Stop can come from stdin, the stdin thread ending, or the item closing, on different
+        // threads; the lock lets only the first call proceed.
+        lock (gate) { if (stopping) return; stopping = true; }
         Note("stop requested");
         try { session?.Dispose(); } catch {}
         try { pool?.Dispose(); } catch {}
@@ -545,7 +544,9 @@ sealed class Recorder
         }
         finally
         {
-            try { encoder?.Dispose(); } catch {}
+            // A writer thread that has not left may still be inside Write, so the encoder is then
+            // not disposed under it; the process ends right after.
+            try { if (joined) encoder?.Dispose(); } catch {}
             // Finished fires once, with 1 when no frame was captured or finalization failed.
             if (!finished) { finished = true; Finished?.Invoke(exitCode); }
         }

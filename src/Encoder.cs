@@ -55,57 +55,63 @@ internal sealed class Encoder : IDisposable
         // MFStartup must run before any other Media Foundation call here; Dispose pairs it with
         // MFShutdown.
         MediaFactory.MFStartup(true);
-        manager = MediaFactory.MFCreateDXGIDeviceManager();
-        // Sharing the caller's D3D11 device lets the writer take GPU textures directly without
-        // copying them to system memory.
-        manager.ResetDevice(device);
-        using var attributes = MediaFactory.MFCreateAttributes(2);
-        attributes.Set(MF_SINK_WRITER_D3D_MANAGER, manager);
-        attributes.Set(MF_READWRITE_ENABLE_HARDWARE_TRANSFORMS, 1U);
-        writer = MediaFactory.MFCreateSinkWriterFromURL(file, null, attributes);
-        using var type = MediaFactory.MFCreateMediaType();
-        type.Set(MF_MT_MAJOR_TYPE, MFMediaType_Video);
-        type.Set(MF_MT_SUBTYPE, MFVideoFormat_H264);
-        type.Set(MF_MT_AVG_BITRATE, (uint)bitrate);
-        // Interlace mode 2 is progressive frames.
-        type.Set(MF_MT_INTERLACE_MODE, 2U);
-        type.Set(MF_MT_FRAME_SIZE, Pack(outWidth, outHeight));
-        type.Set(MF_MT_FRAME_RATE, Pack(fps, 1));
-        type.Set(MF_MT_PIXEL_ASPECT_RATIO, Pack(1, 1));
-        // Profile 100 is H.264 High profile.
-        type.Set(MF_MT_MPEG2_PROFILE, 100U);
-        type.Set(MF_MT_MAX_KEYFRAME_SPACING, (uint)gop);
-        stream = writer.AddStream(type);
-
-        using var encoding = MediaFactory.MFCreateAttributes(3);
-        encoding.Set(CODECAPI_AVEncMPVGOPSize, (uint)gop);
-        // Zero B-frames means frames come out in input order, so sample times stay monotonic.
-        encoding.Set(CODECAPI_AVEncMPVDefaultBPictureCount, 0U);
-        encoding.Set(CODECAPI_AVLowLatencyMode, 0U);
-        Exception? last = null;
-        // The encoder may accept only one of the two RGB layouts. ARGB32 is tried first, and a
-        // failure falls through to RGB32; only the last error is kept.
-        foreach (Guid input in new[] { MFVideoFormat_ARGB32, MFVideoFormat_RGB32 })
+        try
         {
-            try
+            manager = MediaFactory.MFCreateDXGIDeviceManager();
+            // Sharing the caller's D3D11 device lets the writer take GPU textures directly without
+            // copying them to system memory.
+            manager.ResetDevice(device);
+            using var attributes = MediaFactory.MFCreateAttributes(2);
+            attributes.Set(MF_SINK_WRITER_D3D_MANAGER, manager);
+            attributes.Set(MF_READWRITE_ENABLE_HARDWARE_TRANSFORMS, 1U);
+            writer = MediaFactory.MFCreateSinkWriterFromURL(file, null, attributes);
+            using var type = MediaFactory.MFCreateMediaType();
+            type.Set(MF_MT_MAJOR_TYPE, MFMediaType_Video);
+            type.Set(MF_MT_SUBTYPE, MFVideoFormat_H264);
+            type.Set(MF_MT_AVG_BITRATE, (uint)bitrate);
+            // Interlace mode 2 is progressive frames.
+            type.Set(MF_MT_INTERLACE_MODE, 2U);
+            type.Set(MF_MT_FRAME_SIZE, Pack(outWidth, outHeight));
+            type.Set(MF_MT_FRAME_RATE, Pack(fps, 1));
+            type.Set(MF_MT_PIXEL_ASPECT_RATIO, Pack(1, 1));
+            // Profile 100 is H.264 High profile.
+            type.Set(MF_MT_MPEG2_PROFILE, 100U);
+            type.Set(MF_MT_MAX_KEYFRAME_SPACING, (uint)gop);
+            stream = writer.AddStream(type);
+
+            using var encoding = MediaFactory.MFCreateAttributes(3);
+            encoding.Set(CODECAPI_AVEncMPVGOPSize, (uint)gop);
+            // Zero B-frames means frames come out in input order, so sample times stay monotonic.
+            encoding.Set(CODECAPI_AVEncMPVDefaultBPictureCount, 0U);
+            encoding.Set(CODECAPI_AVLowLatencyMode, 0U);
+            Exception? last = null;
+            // The encoder may accept only one of the two RGB layouts. ARGB32 is tried first, and a
+            // failure falls through to RGB32; only the last error is kept.
+            foreach (Guid input in new[] { MFVideoFormat_ARGB32, MFVideoFormat_RGB32 })
             {
-                using var source = MediaFactory.MFCreateMediaType();
-                source.Set(MF_MT_MAJOR_TYPE, MFMediaType_Video);
-                source.Set(MF_MT_SUBTYPE, input);
-                source.Set(MF_MT_INTERLACE_MODE, 2U);
-                source.Set(MF_MT_FRAME_SIZE, Pack(inWidth, inHeight));
-                source.Set(MF_MT_FRAME_RATE, Pack(fps, 1));
-                source.Set(MF_MT_PIXEL_ASPECT_RATIO, Pack(1, 1));
-                writer.SetInputMediaType(stream, source, encoding);
-                last = null;
-                break;
+                try
+                {
+                    using var source = MediaFactory.MFCreateMediaType();
+                    source.Set(MF_MT_MAJOR_TYPE, MFMediaType_Video);
+                    source.Set(MF_MT_SUBTYPE, input);
+                    source.Set(MF_MT_INTERLACE_MODE, 2U);
+                    source.Set(MF_MT_FRAME_SIZE, Pack(inWidth, inHeight));
+                    source.Set(MF_MT_FRAME_RATE, Pack(fps, 1));
+                    source.Set(MF_MT_PIXEL_ASPECT_RATIO, Pack(1, 1));
+                    writer.SetInputMediaType(stream, source, encoding);
+                    last = null;
+                    break;
+                }
+                catch (Exception e) { last = e; }
             }
-            catch (Exception e) { last = e; }
+            // Reached only when both input formats were rejected.
+            if (last != null) throw new InvalidOperationException("H.264 encoder is unavailable: " + last.Message);
+            Width = outWidth;
+            Height = outHeight;
         }
-        // Reached only when both input formats were rejected.
-        if (last != null) throw new InvalidOperationException("H.264 encoder is unavailable: " + last.Message);
-        Width = outWidth;
-        Height = outHeight;
+        // A constructor that throws hands no object to the caller, so what it has made is released
+        // here; Dispose skips what was never made.
+        catch { Dispose(); throw; }
     }
 
     public void Write(ID3D11Texture2D texture, long ticks, long duration)
