@@ -128,7 +128,7 @@ sealed class Recorder
     nint window = IntPtr.Zero;
     public volatile bool PreviewEnabled = true;
     public static StreamWriter? Log;
-    static readonly object clockLock2 = new();
+    static readonly object logLock = new();
     public Native.RECT Region;
     ID3D11Device? device;        // capture side
     ID3D11DeviceContext? context;
@@ -169,7 +169,7 @@ sealed class Recorder
 
     public static void Note(string text)
     {
-        try { lock (clockLock2) { Log?.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " " + text); Log?.Flush(); } }
+        try { lock (logLock) { Log?.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " " + text); Log?.Flush(); } }
         catch {}
     }
 
