@@ -90,7 +90,7 @@ static class Tuning
             }
         }
         catch {}
-        try { System.Diagnostics.Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.AboveNormal; }
+        try { Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.AboveNormal; }
         catch {}
     }
 }
@@ -102,7 +102,7 @@ static class Protocol
 
     public static void Emit(Dictionary<string, object?> message)
     {
-        byte[] bytes = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(message);
+        byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(message);
         // The lock keeps each JSON event on its own line when several threads emit at once.
         lock (Gate) { Out.Write(bytes); Out.WriteByte((byte)'\n'); Out.Flush(); }
     }
@@ -184,13 +184,13 @@ sealed class Recorder
         }
         catch {}
         Note($"start fps={fps} requestedHeight={requested} os={Environment.OSVersion}");
-        Vortice.Direct3D11.D3D11.D3D11CreateDevice(IntPtr.Zero, DriverType.Hardware,
+        D3D11.D3D11CreateDevice(IntPtr.Zero, DriverType.Hardware,
             DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport,
             new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 }, out device, out context).CheckError();
         // Capture callbacks arrive on free-threaded pool threads while other threads use the same
         // context, so the device is made multithread protected.
         using (var mt = context!.QueryInterface<ID3D11Multithread>()) mt.SetMultithreadProtected(true);
-        Vortice.Direct3D11.D3D11.D3D11CreateDevice(IntPtr.Zero, DriverType.Hardware,
+        D3D11.D3D11CreateDevice(IntPtr.Zero, DriverType.Hardware,
             DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport,
             new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 }, out encDevice, out encContext).CheckError();
         using (var mt = encContext!.QueryInterface<ID3D11Multithread>()) mt.SetMultithreadProtected(true);
@@ -327,7 +327,7 @@ sealed class Recorder
         if (window == IntPtr.Zero) return;
         // Extended frame bounds are kept only when the call succeeds with a positive width;
         // otherwise the previous Region stays.
-        if (Native.DwmGetWindowAttribute(window, 9 /* EXTENDED_FRAME_BOUNDS */, out Native.RECT bounds,
+        if (Native.DwmGetWindowAttribute(window, Native.DWMWA_EXTENDED_FRAME_BOUNDS, out Native.RECT bounds,
                 Marshal.SizeOf<Native.RECT>()) == 0 && bounds.Width > 0)
             Region = bounds;
     }
@@ -438,7 +438,7 @@ sealed class Recorder
             var sw = Stopwatch.StartNew();
             // Times are converted to 100-nanosecond units; at 30 fps the duration is 10,000,000 /
             // 30 = 333,333.
-            encoder!.Write(frame!, (long)Math.Round(pts * 10_000_000), (long)(10_000_000 / fps));
+            encoder!.Write(frame!, (long)Math.Round(pts * 10_000_000), 10_000_000 / fps);
             writeSeconds += sw.Elapsed.TotalSeconds;
             written++;
             lastPts = pts;

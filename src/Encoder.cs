@@ -156,9 +156,7 @@ internal sealed class Encoder : IDisposable
             {
                 try
                 {
-                    IMFTransform? transform;
-                    Guid category;
-                    extended.GetTransformForStream(stream, i, out category, out transform);
+                    extended.GetTransformForStream(stream, i, out Guid category, out IMFTransform? transform);
                     if (transform == null) break;
                     using (transform)
                     {
